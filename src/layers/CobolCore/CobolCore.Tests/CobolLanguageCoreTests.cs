@@ -160,4 +160,14 @@ public sealed class CobolLanguageCoreTests
 
         Assert.Equal(new LanguageDiagnostic(message, line, column, "Error"), exception.Diagnostic);
     }
+
+    [Fact]
+    public void GetManualMarkdownReturnsTheCobolManual()
+    {
+        var manual = _language.GetManualMarkdown();
+
+        Assert.StartsWith("# COBOL language manual", manual);
+        foreach (var name in (string[])["DISPLAY", "ACCEPT", "MOVE", "COMPUTE", "DIVIDE", "END-IF", "STOP RUN", "GOBACK", "CONTINUE", "$DATABASE", "SQLITE-OPEN", "HANDLE-GET-SS", "STAT-CURVE-FIT", "STAT-POISSON", "HANDLE-INTEGER-INTEGER"])
+            Assert.Contains(name, manual);
+    }
 }
