@@ -22,7 +22,7 @@ public sealed class CobolLanguageCoreTests
             77 COUNTER PIC 9(3) VALUE 2.
             01 ITEM.
                05 PRICE PIC S9(3)V9(2).
-               05 LABEL PIC X(5).
+               05 LABEL PIC x(5).
             PROCEDURE DIVISION.
                 DISPLAY "*> kept " GREETING WITH NO ADVANCING *> dropped
                 DISPLAY COUNTER, 7.

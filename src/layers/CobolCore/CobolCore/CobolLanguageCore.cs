@@ -166,7 +166,7 @@ public sealed class CobolLanguageCore : ILanguageCore
             var fieldName = "cob_" + sourceName.ToLowerInvariant().Replace('-', '_');
             var cName = level == "05" ? _currentGroup!.CName + "." + fieldName : fieldName;
             var picture = declaration.Groups["picture"].Value;
-            var isString = picture.StartsWith('X') || picture.StartsWith('A');
+            var isString = picture.StartsWith('X') || picture.StartsWith('x') || picture.StartsWith('A') || picture.StartsWith('a');
             var capacity = isString
                 ? (int.TryParse(Regex.Match(picture, "\\((?<count>\\d+)\\)").Groups["count"].Value, out var length) ? length : 1) + 1
                 : 0;
